@@ -614,7 +614,7 @@ internal class Setup : Form
         {
             Log("Installing Git...");
             // A nonzero winget exit still passes if Git can be found afterwards.
-            if (Run("winget", "install --id Git.Git --exact --source winget --accept-package-agreements --accept-source-agreements", root) != 0
+            if (Run(winget, "install --id Git.Git --exact --source winget --accept-package-agreements --accept-source-agreements", root) != 0
                 && Git() == null)
                 return false;
         }
@@ -640,7 +640,7 @@ internal class Setup : Form
             else
             {
                 Log("Installing Visual Studio Build Tools 2026 (several GB, it takes a while)...");
-                int rc = Run("winget", "install --id Microsoft.VisualStudio.BuildTools --exact --source winget " +
+                int rc = Run(winget, "install --id Microsoft.VisualStudio.BuildTools --exact --source winget " +
                     "--accept-package-agreements --accept-source-agreements " +
                     "--override \"--wait --passive --norestart --add Microsoft.VisualStudio.Workload.VCTools " + add + "\"", root);
                 if (rc != 0 && FindVs(true) == null)
