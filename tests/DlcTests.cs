@@ -45,12 +45,7 @@ public class DlcTests
     [Fact]
     public void PackageNameChecksMagicTitleTypeAndLength()
     {
-        string f = Path.GetTempFileName();
-        Func<byte[], string> name = b =>
-        {
-            File.WriteAllBytes(f, b);
-            return (string)Host.CallStatic("PackageName", f);
-        };
+        Func<byte[], string> name = b => (string)Host.OnFile("PackageName", b);
         Assert.Equal("Pack", name(Host.Package("LIVE", TitleId, 2, "Pack")));
         Assert.Equal("Pack", name(Host.Package("PIRS", TitleId, 2, "Pack")));
         Assert.Equal("Pack", name(Host.Package("CON ", TitleId, 2, " Pack\0after")));
@@ -59,7 +54,6 @@ public class DlcTests
         Assert.Null(name(Host.Package("LIVE", TitleId + 1, 2, "Pack")));
         Assert.Null(name(Host.Package("LIVE", TitleId, 1, "Pack")));
         Assert.Null(name(Host.Package("LIVE", TitleId, 2, "Pack").Take(1297).ToArray()));
-        File.Delete(f);
     }
 
     [Fact]

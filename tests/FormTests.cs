@@ -60,7 +60,7 @@ public class FormTests
             {
                 // The file name box is the empty one of the two plain combo boxes.
                 Host.Find(d, c => c.GetType() == typeof(ComboBox) && c.Text.Length == 0).Text = iso;
-                ((Button)Host.Find(d, c => c is Button && c.Text.Replace("&", "") == "Open")).PerformClick();
+                Host.Click(d, "Open");
             });
             h.Call("PickIso");
             Assert.Equal(iso, h.Text("isoBox"));
@@ -77,7 +77,7 @@ public class FormTests
             h.Answer(d =>
             {
                 question = d.Text;
-                ((Button)Host.Find(d, c => c is Button && c.Text.Replace("&", "") == "No")).PerformClick();
+                Host.Click(d, "No");
             });
             h.Form.Close();
             Assert.Equal(h.Form.Text, question);

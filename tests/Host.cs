@@ -51,6 +51,18 @@ internal sealed class Host : IDisposable
         return Type.GetMethod(name, All).Invoke(null, args);
     }
 
+    // Calls a static reader of a file on a file with the given bytes.
+    public static object OnFile(string name, byte[] content)
+    {
+        string f = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllBytes(f, content);
+            return CallStatic(name, f);
+        }
+        finally { File.Delete(f); }
+    }
+
     public object Call(string name, params object[] args)
     {
         return Type.GetMethod(name, All).Invoke(Form, args);
@@ -109,6 +121,11 @@ internal sealed class Host : IDisposable
             action(other);
         };
         t.Start();
+    }
+
+    public static void Click(Form dialog, string button)
+    {
+        ((Button)Find(dialog, c => c is Button && c.Text.Replace("&", "") == button)).PerformClick();
     }
 
     public static Control Find(Control parent, Func<Control, bool> match)

@@ -73,19 +73,13 @@ public class SetUpTests
     [Fact]
     public void ReleaseCheckRefusesBadHeadersAndOtherImages()
     {
-        string f = Path.GetTempFileName();
-        Func<byte[], bool> check = b =>
-        {
-            File.WriteAllBytes(f, b);
-            return (bool)Host.CallStatic("XexSupported", f);
-        };
+        Func<byte[], bool> check = b => (bool)Host.OnFile("XexSupported", b);
         Assert.False(check(Xex("XEX1", 16)));
         Assert.False(check(Xex("XEX2", 0)));
         Assert.False(check(Xex("XEX2", -1)));
         Assert.False(check(Xex("XEX2", 30)));
         Assert.False(check(Xex("XEX2", 16)));
         Assert.False(check(Xex("XEX2", 16).Take(15).ToArray()));
-        File.Delete(f);
     }
 
     [Fact]
