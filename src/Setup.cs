@@ -305,8 +305,9 @@ internal class Setup : Form
     {
         try
         {
-            using (Stream s = typeof(Setup).Assembly.GetManifestResourceStream(name))
-                return s == null ? null : Image.FromStream(s);
+            // The stream stays open, as the image reads from it for as long as it is drawn.
+            Stream s = typeof(Setup).Assembly.GetManifestResourceStream(name);
+            return s == null ? null : Image.FromStream(s);
         }
         catch { return null; }
     }
@@ -495,6 +496,7 @@ internal class Setup : Form
         runSetup.Enabled = !busy;
         play.Enabled = gameLauncher.Enabled = !busy && built && x;
         browseRoot.Enabled = !busy && !inRepo;
+        rootBox.ReadOnly = busy || inRepo;
         installDlc.Enabled = !busy && built && File.Exists(Sdk) && packages.Any(k => k.State == DlcState.New);
     }
 
