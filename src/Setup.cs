@@ -252,7 +252,7 @@ internal class Setup : Form
 
         ScanDlc();
         LoadOptions();
-        Refresh2();
+        RefreshStatus();
         FormClosing += delegate (object s, FormClosingEventArgs e)
         {
             // Closing during a step asks first, because quitting stops that step wherever it is.
@@ -386,7 +386,7 @@ internal class Setup : Form
         repo = Path.Combine(root, "OneeVorteX");
         rootBox.Text = root;
         LoadOptions();
-        Refresh2();
+        RefreshStatus();
     }
 
     private void PickFolder()
@@ -471,7 +471,7 @@ internal class Setup : Form
         catch { return false; }
     }
 
-    private void Refresh2()
+    private void RefreshStatus()
     {
         // vswhere runs on every refresh, so each status update starts a process.
         bool g = Git() != null, v = FindVs(true) != null;
@@ -516,7 +516,7 @@ internal class Setup : Form
         // another step.
         if (busy) return;
         busy = true;
-        Refresh2();
+        RefreshStatus();
         new Thread(() =>
         {
             bool ok = false;
@@ -524,7 +524,7 @@ internal class Setup : Form
             catch (Exception e) { Log("Error: " + e.Message); }
             // The step's result is reported and busy is cleared on the UI thread. An exception
             // counts as a stopped step.
-            BeginInvoke(new Action(() => { busy = false; Refresh2(); Log(ok ? "Done." : "Stopped: see the messages above."); }));
+            BeginInvoke(new Action(() => { busy = false; RefreshStatus(); Log(ok ? "Done." : "Stopped: see the messages above."); }));
         }) { IsBackground = true }.Start();
     }
 
@@ -872,7 +872,7 @@ internal class Setup : Form
             : "No DLC packages of this game there.");
         else if (!File.Exists(GameExe)) dlcList.Items.Add("They can be installed once the game is built.");
 
-        Refresh2();
+        RefreshStatus();
     }
 
     // Unpacks the new packages into the game's user content folder. Runs off the UI thread.

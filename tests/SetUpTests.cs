@@ -92,7 +92,7 @@ public class SetUpTests
             File.WriteAllText(exe, "");
             File.WriteAllBytes(Path.Combine(h.Root, "default.xex"), Xex("XEX2", 16));
             Directory.CreateDirectory(Path.Combine(h.Root, "Media"));
-            h.Call("Refresh2");
+            h.Call("RefreshStatus");
             Assert.StartsWith("✔  Game built: ", h.Text("build"));
             Assert.StartsWith("✖  Game files", h.Text("game"));
             Assert.False(h.Enabled("play") || h.Enabled("gameLauncher"));

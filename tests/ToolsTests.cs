@@ -25,7 +25,7 @@ public class ToolsTests
         {
             h.Sh("w=data/Microsoft/WindowsApps/winget.exe; $w install --id Git.Git && " +
                 "$w install --id Microsoft.VisualStudio.BuildTools --override '--add Microsoft.VisualStudio.Workload.VCTools'");
-            h.Call("Refresh2");
+            h.Call("RefreshStatus");
             Assert.Equal("✖  Missing: Visual Studio 2026 with C++ and Clang", h.Text("tools"));
             Assert.True(h.Enabled("installTools"));
 
