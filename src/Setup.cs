@@ -928,11 +928,11 @@ internal class Setup : Form
         try
         {
             if (!File.Exists(GameExe)) return null;
-            string manifest = Path.Combine(repo, @"config\onechanbara.toml");
+            string template = Path.Combine(repo, @"config\onechanbara.toml");
             // Without a config next to the game, the template from the source folder is the
             // starting point, so its other settings are kept.
             List<string> c = File.Exists(ConfigFile) ? File.ReadAllLines(ConfigFile).ToList()
-                : File.Exists(manifest) ? File.ReadAllLines(manifest).ToList()
+                : File.Exists(template) ? File.ReadAllLines(template).ToList()
                 : new List<string>();
 
             // Both axes get the same factor, from 1 to 3.
