@@ -135,11 +135,11 @@ internal class Setup : Form
 
         y = Section("Game", 18, y, 684);
         Place(isoBox, 18, y, 590);
-        Button iso = new Button();
-        Place(iso, 616, y - 1, 86);
-        iso.Text = "Browse...";
-        Style(iso, false);
-        iso.Click += delegate { PickIso(); };
+        Button isoBrowse = new Button();
+        Place(isoBrowse, 616, y - 1, 86);
+        isoBrowse.Text = "Browse...";
+        Style(isoBrowse, false);
+        isoBrowse.Click += delegate { PickIso(); };
         y += 30;
         y = Status(game, y);
         y = Status(source, y);
