@@ -447,9 +447,8 @@ internal class Setup : Form
         if (complete) args += " -requires " + string.Join(" ", VsComponents);
         string output;
         if (RunCapture(vswhere, args, out output) != 0) return null;
-        string[] lines = output.Split('\n');
         // The first non-empty line of vswhere's output is the installation path.
-        string path = lines.Select(s => s.Trim()).FirstOrDefault(s => s.Length > 0);
+        string path = output.Split('\n').Select(s => s.Trim()).FirstOrDefault(s => s.Length > 0);
         return path != null && Directory.Exists(path) ? path : null;
     }
 
