@@ -552,8 +552,6 @@ internal class Setup : Form
         info.RedirectStandardOutput = true;
         info.RedirectStandardError = true;
 
-        // Make sure a freshly installed Git is seen even though this program started
-        // before it was installed.
         string git = Git();
         // Git's folder comes first, so tools started from here find a Git installed after this
         // program started.
